@@ -1,0 +1,29 @@
+// Stand-in for the template that the host program installs beside its executable: each method
+// prints its name and the three values that the proxy filled in.
+using System;
+
+namespace Autodesk.SubassemblyComposer.CivilRuntime
+{
+	public class %SubassemblyClassName_Proxy%
+	{
+		public void Draw()
+		{
+			Console.WriteLine("Draw %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+		}
+
+		public void GetLogicalNames()
+		{
+			Console.WriteLine("GetLogicalNames %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+		}
+
+		public void GetInputParameters()
+		{
+			Console.WriteLine("GetInputParameters %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+		}
+
+		public void GetOutputParameters()
+		{
+			Console.WriteLine("GetOutputParameters %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+		}
+	}
+}
