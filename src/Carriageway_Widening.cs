@@ -51,7 +51,6 @@ namespace Subassembly
 				{
 					// DLL exists but no template: keep the existing DLL rather than fail, since
 					// there is nothing to rebuild from.
-					return ;
 				}
 			}
 

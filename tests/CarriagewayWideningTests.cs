@@ -93,5 +93,13 @@ namespace Subassembly.Tests
 			Assert.Contains("Failed to compile assembly from source!", output);
 			Assert.False(File.Exists(_proxyDll));
 		}
+
+		[Fact]
+		public void ExistingProxyDllIsUsedWhenTheTemplateIsGone()
+		{
+			AssertCallsComeThrough();
+			File.Delete(_template);
+			AssertCallsComeThrough();
+		}
 	}
 }
