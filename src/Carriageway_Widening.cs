@@ -79,8 +79,8 @@ namespace Subassembly
 
 		private static void InitializeMethods(string dllFile)
 		{
-			// Any load or lookup failure is swallowed, leaving the fields null; the public methods
-			// then throw NullReferenceException when called.
+			// A load or lookup failure escapes the static constructor with its cause, as a failed
+			// compile does.
 			try
 			{
 				Assembly testAssembly = Assembly.LoadFrom(dllFile);
@@ -96,8 +96,9 @@ namespace Subassembly
 
 				_subassemblyProxy = Activator.CreateInstance(classRuntime);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				throw new ApplicationException("Failed to load the proxy class from " + dllFile, ex);
 			}
 		}
 
@@ -117,7 +118,7 @@ namespace Subassembly
 				{
 					// Throwing here escapes the static constructor, so the type becomes unusable
 					// as a TypeInitializationException for the rest of the process.
-					throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
 				}
 			}
 		}
