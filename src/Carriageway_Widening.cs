@@ -11,8 +11,8 @@ namespace Subassembly
 	/// template; all state is static, so every instance shares one loaded object.
 	/// </summary>
 	internal class Carriageway_Widening
-  {
-	  private static object _subassemblyProxy = null;
+	{
+		private static object _subassemblyProxy = null;
 
 		private static System.Reflection.MethodInfo _DrawMethod = null;
 
