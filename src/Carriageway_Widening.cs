@@ -61,10 +61,7 @@ namespace Subassembly
 				runtimeCodeText = runtimeCodeText.Replace("%XamlFileName_Proxy%", "373e3ecf4a43407d8a4a84eb20b5be13");
 				runtimeCodeText = runtimeCodeText.Replace("%Version_Proxy%", "13.3.854.0");
 
-				string dllReference1 = "System.Windows.Forms.dll";
-				string dllReference2 = "Microsoft.CSharp.dll";
-				string dllReference3 = "System.dll";
-				string[] dllReferences = { dllReference1, dllReference2, dllReference3 };
+				string[] dllReferences = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
 				// Deleting first ensures a failed compile cannot leave a stale DLL whose timestamp
 				// would later look current.
