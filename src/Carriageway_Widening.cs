@@ -80,8 +80,8 @@ namespace Subassembly
 			// compile does.
 			try
 			{
-				Assembly testAssembly = Assembly.LoadFrom(dllFile);
-				Type classRuntime = testAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Carriageway_Widening", true);
+				Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
+				Type classRuntime = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Carriageway_Widening", true);
 
 				_DrawMethod = classRuntime.GetMethod("Draw");
 
